@@ -1,0 +1,4 @@
+namespace Liquid.Components
+{
+    public delegate void HttpResponseCompleteEventHandler(HttpResponseCompleteEventArgs e);
+}
