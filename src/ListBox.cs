@@ -10,7 +10,6 @@ using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using System.Windows.Browser;
 using System.Collections;
 using System.Reflection;
 
@@ -342,7 +341,7 @@ namespace Liquid
 		    base.UpdateVisualState();
 	    }
 
-	    protected override void OnApplyTemplate()
+	    public override void OnApplyTemplate()
 	    {
 		    base.OnApplyTemplate();
 

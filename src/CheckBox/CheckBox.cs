@@ -153,7 +153,7 @@ namespace Liquid
             base.UpdateVisualState();
         }
 
-        protected override void OnApplyTemplate()
+        public override void OnApplyTemplate()
         {
             base.OnApplyTemplate();
 
@@ -194,7 +194,7 @@ namespace Liquid
             {
                 if (e.Key == Key.Enter)
                 {
-                    OnMouseDown(this, new MouseButtonEventArgs());
+                    OnMouseDown(this, new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Left));
                 }
             }
         }

@@ -726,7 +726,7 @@ namespace Liquid
         }
 
         #region Overridden Methods
-        protected override void OnApplyTemplate()
+        public override void OnApplyTemplate()
         {
             base.OnApplyTemplate();
 

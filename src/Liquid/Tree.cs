@@ -389,7 +389,7 @@ namespace Liquid {
 
         #region OnApplyTemplate
 
-        protected override void OnApplyTemplate() {
+        public override void OnApplyTemplate() {
             base.OnApplyTemplate();
 
             ElementBackground = (Rectangle) GetTemplateChild(ElementBackgroundName);

@@ -829,7 +829,7 @@ namespace Liquid
             base.UpdateVisualState();
         }
 
-        protected override void OnApplyTemplate()
+        public override void OnApplyTemplate()
         {
             base.OnApplyTemplate();
 

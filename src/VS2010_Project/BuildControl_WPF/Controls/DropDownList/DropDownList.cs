@@ -224,7 +224,7 @@ namespace Liquid
         }
 
         // Builds control tree.
-        protected override void OnApplyTemplate()
+        public override void OnApplyTemplate()
         {
             base.OnApplyTemplate();
 

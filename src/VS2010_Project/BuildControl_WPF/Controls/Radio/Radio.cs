@@ -193,7 +193,7 @@ namespace Liquid
             base.UpdateVisualState();
         }
 
-        protected override void OnApplyTemplate()
+        public override void OnApplyTemplate()
         {
             base.OnApplyTemplate();
 
@@ -257,7 +257,7 @@ namespace Liquid
             if (IsFocused)
             {
                 if (e.Key == SWI.Key.Enter)
-                    OnMouseDown(this, new SWI.MouseButtonEventArgs());
+                    OnMouseDown(this, new SWI.MouseButtonEventArgs(SWI.Mouse.PrimaryDevice, 0, SWI.MouseButton.Left));
             }
         }
 

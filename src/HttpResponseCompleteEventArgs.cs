@@ -1,0 +1,8 @@
+using System;
+
+namespace Liquid.Components
+{
+    public class HttpResponseCompleteEventArgs : EventArgs
+    {
+    }
+}
