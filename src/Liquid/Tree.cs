@@ -340,15 +340,23 @@ namespace Liquid {
                 for (int index = 0; index < _root.Count; index++) {
                     _root[index].ParentNode = null;
                     _root[index].OverallHeight = _nodeHeight;
-                    _root[index].SetValue(Canvas.LeftProperty, (int) 5);
+                    _root[index].SetValue(Canvas.LeftProperty, (double) 5);
                     _root[index].SetValue(Canvas.TopProperty, pointer);
+                    _root[index].NodeTextMouseDown -= ChildNode_TextMouseDown;
                     _root[index].NodeTextMouseDown += ChildNode_TextMouseDown;
+                    _root[index].NodeIconMouseEnter -= ChildNode_NodeIconMouseEnter;
                     _root[index].NodeIconMouseEnter += ChildNode_NodeIconMouseEnter;
+                    _root[index].NodeIconMouseLeave -= ChildNode_NodeIconMouseLeave;
                     _root[index].NodeIconMouseLeave += ChildNode_NodeIconMouseLeave;
+                    _root[index].PopulateChildren -= RaisePopulate;
                     _root[index].PopulateChildren += RaisePopulate;
+                    _root[index].NodeCreated -= RaiseNodeCreated;
                     _root[index].NodeCreated += RaiseNodeCreated;
+                    _root[index].NodeStyleChanged -= RaiseNodeStyleChanged;
                     _root[index].NodeStyleChanged += RaiseNodeStyleChanged;
+                    _root[index].NodeCheckChanged -= RaiseNodeCheckChanged;
                     _root[index].NodeCheckChanged += RaiseNodeCheckChanged;
+                    _root[index].NodeUpdateBase -= Tree_NodeUpdateBase;
                     _root[index].NodeUpdateBase += Tree_NodeUpdateBase;
                     _root[index].EnableCheckbox = _enableCheckboxes;
                     ElementChildren.Children.Add(_root[index]);
