@@ -332,7 +332,9 @@ namespace Liquid
         {
             if (length > 0)
             {
+                ElementHidden.TextChanged -= Hidden_TextChanged;
                 ElementHidden.Text = Text.Substring(start, length);
+                ElementHidden.TextChanged += Hidden_TextChanged;
                 ElementHidden.Select(0, length);
             }
         }
@@ -445,7 +447,7 @@ namespace Liquid
             for (int i = 0; i < paragraphs.Length; i++)
             {
                 textBlock = CreateTextBlock(paragraphs[i], offsetTop);
-                if (textBlock.ActualWidth > width)
+                if (_textHelper.MeasureText(textBlock.Text) > width)
                 {
                     l = _textHelper.SplitText(textBlock.Text, width);
                     for (int j = 0; j < l.Count; j++)
@@ -509,6 +511,8 @@ namespace Liquid
             textBlock.Foreground = ElementTemplate.Foreground;
             textBlock.Cursor = Cursors.IBeam;
             textBlock.Text = s;
+            textBlock.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            textBlock.Arrange(new Rect(textBlock.DesiredSize));
             return textBlock;
         }
 

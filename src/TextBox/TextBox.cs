@@ -239,7 +239,9 @@ namespace Liquid
 
             if (length > 0)
             {
+                ElementHidden.TextChanged -= Hidden_TextChanged;
                 ElementHidden.Text = _textString.Substring(start, length);
+                ElementHidden.TextChanged += Hidden_TextChanged;
                 ElementHidden.Select(0, length);    
             }
             else
@@ -722,11 +724,13 @@ namespace Liquid
                 for (i = 0; i < text.Length; i++)
                 {
                     ElementText.Text = text.Substring(0, i);
-                    _widths[i] = ElementText.ActualWidth;
+                    ElementText.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+                    _widths[i] = ElementText.DesiredSize.Width;
                 }
 
                 ElementText.Text = text;
-                _widths[i] = ElementText.ActualWidth;
+                ElementText.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+                _widths[i] = ElementText.DesiredSize.Width;
             }
         }
 
