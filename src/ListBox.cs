@@ -276,6 +276,7 @@ namespace Liquid
 		    if ((index >= 0) && (index < _items.Count))
 		    {
 			    double top = (double)_items[index].GetValue(Canvas.TopProperty);
+			    ElementContainer?.ScrollToVerticalOffset(Math.Min(top, Math.Max(ElementContainer.VerticalOffset, top + _items[index].Height - ElementContainer.ViewportHeight)));
 		    }
 	    }
 

@@ -244,7 +244,7 @@ namespace Liquid
 
             // ListBox
             ElementListBox.SetValue(Canvas.TopProperty, Height-1);
-            ElementListBox.SetValue(Canvas.LeftProperty, 0);
+            ElementListBox.SetValue(Canvas.LeftProperty, (double)0);
             ElementListBox.ItemSelected += new EventHandler(Child_Clicked);
             ElementListBox.Visibility = Visibility.Collapsed;
             ElementListBox.Width = Width;            
