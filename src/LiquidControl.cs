@@ -90,6 +90,7 @@ namespace Liquid
             DefaultStyleKey = GetType();
 
             PreviewKeyDown += Control_PreviewKeyDown;
+            KeyDown += Control_KeyDown;
             SizeChanged += OnSizeChanged;
             Loaded += OnLoaded;
             GotFocus += OnGotFocus;
@@ -153,6 +154,13 @@ namespace Liquid
 
             if (element == this)
                 OnKeyDown(this, e);
+        }
+
+        // WPF moves the focus on an arrow key that is left unhandled, which takes it away from the control the key was for.
+        private void Control_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Left || e.Key == Key.Right || e.Key == Key.Up || e.Key == Key.Down)
+                e.Handled = true;
         }
 
         protected virtual void OnKeyDown(object sender, KeyEventArgs e)
