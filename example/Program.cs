@@ -35,6 +35,7 @@ namespace Example
 
             // TextBox and TextArea.
             Liquid.TextBox textBox = new Liquid.TextBox { Width = 200, Text = "Type here" };
+            textBox.Clicked += (sender, e) => Log("TextBox Clicked: " + textBox.Text);
             Place(canvas, textBox, 10, 60);
 
             Liquid.TextArea textArea = new Liquid.TextArea { Width = 200, Height = 120, Text = "A longer text that wraps at the width of the area.\nA second line." };

@@ -154,6 +154,7 @@ namespace Liquid
                 {
                     UpdateCursor();
                     ShowCursor();
+                    ElementHidden.Focus();
                 }
             }
         }
@@ -208,6 +209,7 @@ namespace Liquid
                     if (final.Length > 0)
                     {
                         Text = start + final.Substring(1);
+                        SetIndex(start.Length, true);
                     }
 
                 }
@@ -336,6 +338,10 @@ namespace Liquid
                 ElementHidden.Text = Text.Substring(start, length);
                 ElementHidden.TextChanged += Hidden_TextChanged;
                 ElementHidden.Select(0, length);
+            }
+            else
+            {
+                ElementHidden.Text = "";
             }
         }
 

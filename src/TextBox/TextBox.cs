@@ -362,7 +362,7 @@ namespace Liquid
         {
             if (_cursorIndex > 0)
             {
-                _cursorIndex = _selectionStart - 1;
+                _cursorIndex = Math.Max(_selectionStart - 1, 0);
                 Select(_cursorIndex, 0);
 
                 //Update the cursor scrolling
@@ -377,7 +377,7 @@ namespace Liquid
         {
             if (_cursorIndex < ElementText.Text.Length)
             {
-                _cursorIndex = _selectionStart + _selectionLength + 1;
+                _cursorIndex = Math.Min(_selectionStart + _selectionLength + 1, ElementText.Text.Length);
                 Select(_cursorIndex, 0);
 
                 //Update the cursor scrolling
