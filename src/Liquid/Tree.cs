@@ -82,7 +82,7 @@ namespace Liquid {
         }
 
         private Node GetChildNode(double x, double y, Node parent, Node exclude) {
-            if (parent == null) {
+            if (parent == null || !parent.Expanded) {
                 return null;
             }
             var childPosition = new Point();
