@@ -108,6 +108,8 @@ namespace Liquid
                 if (_text.Length > 0)
                 {
                     ElementText.Text = _text;
+                    ElementText.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+                    ElementText.Arrange(new Rect(ElementText.DesiredSize));
                     newWidth = ElementText.ActualWidth + checkBoxSize;
                     newHeight = ElementText.ActualHeight;
 

@@ -153,6 +153,8 @@ namespace Liquid
 
                 // Element Text Content
                 ElementText.Text = _text;
+                ElementText.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+                ElementText.Arrange(new Rect(ElementText.DesiredSize));
 
                 // Width of control.
                 cLeft = ElementText.ActualWidth + rbAdjust;
