@@ -240,7 +240,7 @@ namespace Liquid
             if (length > 0)
             {
                 ElementHidden.TextChanged -= Hidden_TextChanged;
-                ElementHidden.Text = _textString.Substring(start, length);
+                ElementHidden.Text = ElementText.Text.Substring(start, length);
                 ElementHidden.TextChanged += Hidden_TextChanged;
                 ElementHidden.Select(0, length);    
             }
@@ -563,7 +563,7 @@ namespace Liquid
                     if (!_mouseDownFocus)
                     {
                         SelectAll();
-                        ElementHidden.Text = Text;
+                        ElementHidden.Text = ElementText.Text;
                     }
                     else
                     {
