@@ -170,6 +170,9 @@ namespace Liquid
             set
             {
                 _textString = value;
+                _cursorIndex = Math.Min(_cursorIndex, value.Length);
+                _selectionStart = Math.Min(_selectionStart, value.Length);
+                _selectionLength = Math.Min(_selectionLength, value.Length - _selectionStart);
                 UpdateText();
                 UpdateWidths();
             }
@@ -316,9 +319,9 @@ namespace Liquid
                 {
                     if (_selectionStart > 0)
                     {
-                        Text = beginning.Substring(0, beginning.Length - 1) + ending;
                         SelectionStart -= 1;
                         CursorIndex -= 1;
+                        Text = beginning.Substring(0, beginning.Length - 1) + ending;
                     }
                 }
             }
