@@ -1022,6 +1022,7 @@ namespace Liquid
                 //determine selection start and selection length
                 if (_cursorIndex > _mouseDownCursorIndex)
                 {
+                    _selectionStart = _mouseDownCursorIndex;
                     SelectionLength = _cursorIndex - _mouseDownCursorIndex;
                 }
                 else
