@@ -140,6 +140,8 @@ namespace Liquid
             set
             {
                 _password = value;
+                UpdateText();
+                UpdateWidths();
             }
         }
 
