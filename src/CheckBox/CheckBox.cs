@@ -171,11 +171,11 @@ namespace Liquid
         {
             if (IsEnabled)
             {
-                RaiseClicked(this, null);
-
                 base.OnMouseDown(sender, e);
 
                 IsChecked =! IsChecked;
+
+                RaiseClicked(this, null);
             }
         }
 

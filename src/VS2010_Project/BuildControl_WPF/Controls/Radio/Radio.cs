@@ -229,14 +229,14 @@ namespace Liquid
         {
             if (IsEnabled)
             {
-                // Raise Click Event
-                RaiseClicked(this, System.EventArgs.Empty);
-
                 // Call Base Class.
                 base.OnMouseDown(sender, e);
 
                 // Check Item
                 IsChecked = true;
+
+                // Raise Click Event
+                RaiseClicked(this, System.EventArgs.Empty);
             }
         }
 
