@@ -173,7 +173,7 @@ namespace Liquid
             {
                 base.OnMouseDown(sender, e);
 
-                IsChecked =! IsChecked;
+                IsChecked =! (IsChecked == true);
 
                 RaiseClicked(this, null);
             }
