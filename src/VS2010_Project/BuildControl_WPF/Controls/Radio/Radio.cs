@@ -221,6 +221,7 @@ namespace Liquid
         #region Events
         private void Hidden_CheckChanged(object sender, System.Windows.RoutedEventArgs e)
         {
+            _checked = ElementHidden.IsChecked;
             UpdateVisualState();
         }
         
