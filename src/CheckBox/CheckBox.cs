@@ -65,7 +65,7 @@ namespace Liquid
             }
             set
             {
-                _text = value;
+                _text = value ?? string.Empty;
                 UpdateVisualState();
             }
         }

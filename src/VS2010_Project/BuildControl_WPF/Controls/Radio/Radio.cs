@@ -88,7 +88,7 @@ namespace Liquid
             } 
             set 
             {
-                _text = value;
+                _text = value ?? string.Empty;
                 
                 // Call to update control's visual state.
                 UpdateVisualState(); 
