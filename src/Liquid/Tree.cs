@@ -367,7 +367,12 @@ namespace Liquid {
 
         public ObservableCollection<Node> Nodes {
             get { return _root; }
-            set { _root = value; }
+            set {
+                _root.CollectionChanged -= Node_CollectionChanged;
+                _root = value;
+                _root.CollectionChanged += Node_CollectionChanged;
+                SyncChildren();
+            }
         }
 
         public Node Selected {
