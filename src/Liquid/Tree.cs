@@ -309,6 +309,7 @@ namespace Liquid {
 
         private void CancelDragAndDrop(Node node) {
             if (_enableDragAndDrop && node != null) {
+                node.SetOpacity(1);
                 ElementChildren.Children.Remove(node);
                 node.ParentNode.SyncChildren();
             }
@@ -480,6 +481,7 @@ namespace Liquid {
         protected override void OnMouseLeave(object sender, MouseEventArgs args) {
             CancelDragAndDrop(_dragging);
             _dragging = null;
+            ReleaseMouseCapture();
         }
 
         #endregion
