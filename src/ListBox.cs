@@ -247,7 +247,7 @@ namespace Liquid
 		    int newIndex = _focusedIndex - 1;
 		    if (newIndex < 0)
 		    {
-			    newIndex = 0;
+			    newIndex = Math.Min(0, _items.Count - 1);
 		    }
 		    MoveToNewIndex(newIndex);
 	    }
