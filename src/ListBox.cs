@@ -283,6 +283,7 @@ namespace Liquid
 	    void SyncItemsCollection()
 	    {
 		    double top = 0;
+		    _focusedIndex = -1;
 
 		    if (ElementRoot != null)
 		    {
