@@ -160,6 +160,8 @@ namespace Liquid
 		{
 		    _selected.SetSelected(false);
 		    _selected.Highlighted = false;
+		    _selected = null;
+		    _selectedIndex = -1;
 		}
 		if (index >= 0)
 		{
