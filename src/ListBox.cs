@@ -231,6 +231,8 @@ namespace Liquid
 
 				    top += _items[i].Height;
 			    }
+
+			    SetSelected(selectedKey);
 		    }
 	    }
 	
