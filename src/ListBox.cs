@@ -136,8 +136,8 @@ namespace Liquid
                 {
                     if ((_dataKeyField.Length > 0) && (_dataTextField.Length > 0))
                     {
-                        key = item.GetType().InvokeMember(_dataKeyField, BindingFlags.GetProperty, null, item, null).ToString();
-                        val = item.GetType().InvokeMember(_dataTextField, BindingFlags.GetProperty, null, item, null).ToString();
+                        key = Convert.ToString(item.GetType().InvokeMember(_dataKeyField, BindingFlags.GetProperty, null, item, null));
+                        val = Convert.ToString(item.GetType().InvokeMember(_dataTextField, BindingFlags.GetProperty, null, item, null));
                     }
                     else
                     {
