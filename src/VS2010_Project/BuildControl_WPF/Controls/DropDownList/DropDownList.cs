@@ -87,10 +87,13 @@ namespace Liquid
             set 
             { 
                 _selectedIndex = value;
+                _selectedItem = (value >= 0 && value < Items.Count) ? Items[value] : null;
 
                 // Set Active
                 if (ElementListBox != null && value >= 0)
                     ElementListBox.SetSelected(value);
+
+                UpdateVisualState();
             }
         }
 
@@ -103,8 +106,10 @@ namespace Liquid
             set 
             { 
                 _selectedItem = value;
+                _selectedIndex = Items.IndexOf(value);
                 if (ElementListBox != null && _selectedItem != null)
                     ElementListBox.SetSelected(_selectedItem.Key); 
+                UpdateVisualState();
             }
         }
 
