@@ -122,7 +122,7 @@ namespace Liquid
 
                     // Save Element.
                     ElementDays.Children.Add(child);
-                    _dayObjects.Add(name, child);
+                    _dayObjects[name] = child;
                 }
             }
         }
