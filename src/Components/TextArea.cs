@@ -855,12 +855,15 @@ namespace Liquid
                     TextPosition start, stop;
                     int selectionStart, selectionLength;
                     TextPosition position = GetCursorPosition(new System.Windows.Point(p.X + ElementContainer.HorizontalOffset, p.Y + ElementContainer.VerticalOffset));
-                    _textHelper.GetWordAtIndex(_textBlocks[position.Block].Text.Text, position.Index, 
-                        out selectionStart, out selectionLength);
-                    start = GetTextPosition(position.Block, selectionStart);
-                    stop = GetTextPosition(position.Block, selectionStart + selectionLength);
-                    SetSelection(start, stop);
-                    UpdateCursor();
+                    if (position != null)
+                    {
+                        _textHelper.GetWordAtIndex(_textBlocks[position.Block].Text.Text, position.Index, 
+                            out selectionStart, out selectionLength);
+                        start = GetTextPosition(position.Block, selectionStart);
+                        stop = GetTextPosition(position.Block, selectionStart + selectionLength);
+                        SetSelection(start, stop);
+                        UpdateCursor();
+                    }
                 }
                 else
                 {
