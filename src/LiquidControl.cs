@@ -150,7 +150,7 @@ namespace Liquid
             DependencyObject element = e.OriginalSource as DependencyObject;
 
             while (element != null && !(element is LiquidControl))
-                element = VisualTreeHelper.GetParent(element);
+                element = element is ContentElement ? LogicalTreeHelper.GetParent(element) : VisualTreeHelper.GetParent(element);
 
             if (element == this)
                 OnKeyDown(this, e);
