@@ -291,7 +291,7 @@ namespace Liquid
                     if (e.Key == SWI.Key.Down)
                     {
                         if (ElementListBox.SelectedIndex < 0)
-                            ElementListBox.FocusIndex = 0;
+                            ElementListBox.FocusIndex = Math.Min(0, ElementListBox.Items.Count - 1);
 
                         // Expanded
                         Expanded = true;
