@@ -328,7 +328,7 @@ namespace Liquid {
 
         #endregion
 
-        #region SynchName
+        #region SyncChildren
 
         private void SyncChildren() {
             double pointer = 0;
