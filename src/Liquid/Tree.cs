@@ -142,13 +142,11 @@ namespace Liquid {
 
         private void CalculateSize() {
             double top = 0;
-            double height = 0;
 
             if (ElementRoot != null) {
                 top = _root.Count > 0 ? (double) _root[0].GetValue(Canvas.TopProperty) : 0;
                 for (int c = 0; c < _root.Count; c++) {
                     _root[c].SetValue(Canvas.TopProperty, top);
-                    height += (double) _root[c].GetValue(HeightProperty);
                     top += (double) _root[c].GetValue(HeightProperty);
                 }
 
@@ -361,7 +359,7 @@ namespace Liquid {
                     _root[index].NodeUpdateBase += Tree_NodeUpdateBase;
                     _root[index].EnableCheckbox = _enableCheckboxes;
                     ElementChildren.Children.Add(_root[index]);
-                    pointer += (double) _root[index].Height;
+                    pointer += _root[index].Height;
                 }
             }
         }
@@ -564,7 +562,6 @@ namespace Liquid {
         public event TreeEventHandler NodeCreated;
 
         private void RaiseNodeCreated(object sender, TreeEventArgs args) {
-            var node = (Node) sender;
             if (NodeCreated != null) {
                 NodeCreated(sender, args);
             }
@@ -577,7 +574,6 @@ namespace Liquid {
         public event TreeEventHandler NodeStyleChanged;
 
         private void RaiseNodeStyleChanged(object sender, TreeEventArgs args) {
-            var node = (Node) sender;
             if (NodeStyleChanged != null) {
                 NodeStyleChanged(sender, args);
             }
@@ -590,7 +586,6 @@ namespace Liquid {
         public event TreeEventHandler NodeCheckChanged;
 
         private void RaiseNodeCheckChanged(object sender, TreeEventArgs args) {
-            var node = (Node) sender;
             if (NodeCheckChanged != null) {
                 NodeCheckChanged(sender, args);
             }
