@@ -103,7 +103,7 @@ namespace Liquid
                 double newWidth = 0;
                 double newHeight = 0;
                 double top = 0;
-                double textLeft = 0;
+                double textTop = 0;
 
                 if (_text.Length > 0)
                 {
@@ -119,7 +119,7 @@ namespace Liquid
                     }
                     else
                     {
-                        textLeft = (13 - ElementText.ActualHeight) * 0.5;
+                        textTop = (13 - ElementText.ActualHeight) * 0.5;
                     }
 
                     if (newHeight < 13)
@@ -141,7 +141,7 @@ namespace Liquid
                 ElementCross.SetValue(Canvas.TopProperty, top + 1);
 
                 ElementText.SetValue(Canvas.LeftProperty, checkBoxSize);
-                ElementText.SetValue(Canvas.TopProperty, textLeft);
+                ElementText.SetValue(Canvas.TopProperty, textTop);
                 ElementText.Visibility = _text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
 
                 ElementCross.Visibility = (_checked == true) ? Visibility.Visible : Visibility.Collapsed;

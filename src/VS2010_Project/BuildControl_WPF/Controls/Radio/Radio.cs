@@ -146,10 +146,10 @@ namespace Liquid
                 double rbAdjust = 18;
 
                 // Control Define
-                double cLeft;
-                double cTop;
-                double cTopAdjust = 0;
-                double cLeftAdjust = 0;
+                double cWidth;
+                double cHeight;
+                double textTop = 0;
+                double rbTop = 0;
 
                 // Element Text Content
                 ElementText.Text = _text;
@@ -157,28 +157,28 @@ namespace Liquid
                 ElementText.Arrange(new Rect(ElementText.DesiredSize));
 
                 // Width of control.
-                cLeft = ElementText.ActualWidth + rbAdjust;
-                cTop = ElementText.ActualHeight;
+                cWidth = ElementText.ActualWidth + rbAdjust;
+                cHeight = ElementText.ActualHeight;
 
                 // Control Height Position
                 if (ElementText.ActualHeight > 13)
-                    cLeftAdjust = (ElementText.ActualHeight - 13) * 0.5;
+                    rbTop = (ElementText.ActualHeight - 13) * 0.5;
                 else
-                    cTopAdjust = (13 - ElementText.ActualHeight) * 0.5;
+                    textTop = (13 - ElementText.ActualHeight) * 0.5;
 
                 // Hard code radio box height to 13
-                if (cTop < 13)
-                    cTop = 13;
+                if (cHeight < 13)
+                    cHeight = 13;
 
                 // Set positions.
                 ElementBackground.SetValue(Canvas.LeftProperty, rbLeft);
-                ElementBackground.SetValue(Canvas.TopProperty, cLeftAdjust);
+                ElementBackground.SetValue(Canvas.TopProperty, rbTop);
                 ElementBackgroundHighlight.SetValue(Canvas.LeftProperty, rbLeft);
-                ElementBackgroundHighlight.SetValue(Canvas.TopProperty, cLeftAdjust);
+                ElementBackgroundHighlight.SetValue(Canvas.TopProperty, rbTop);
                 ElementCross.SetValue(Canvas.LeftProperty, rbLeft + 2);
-                ElementCross.SetValue(Canvas.TopProperty, cLeftAdjust + 2);       
+                ElementCross.SetValue(Canvas.TopProperty, rbTop + 2);       
                 ElementText.SetValue(Canvas.LeftProperty, rbAdjust);
-                ElementText.SetValue(Canvas.TopProperty, cTopAdjust);
+                ElementText.SetValue(Canvas.TopProperty, textTop);
 
                 // Show label only when there is text.
                 ElementText.Visibility = (_text.Length > 0) ? Visibility.Visible : Visibility.Collapsed;
@@ -187,8 +187,8 @@ namespace Liquid
                 ElementCross.Visibility = (ElementHidden.IsChecked == true) ? Visibility.Visible : Visibility.Collapsed;
                               
                 // Size
-                Width = cLeft;
-                Height = cTop;
+                Width = cWidth;
+                Height = cHeight;
             }
 
             // Continue
