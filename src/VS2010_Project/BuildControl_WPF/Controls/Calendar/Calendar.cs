@@ -165,9 +165,8 @@ namespace Liquid
 
             DateTime date = new DateTime(_current.Year, _current.Month, 1);
             int dayOfWeek = GetDayOfWeek(date.DayOfWeek.ToString());
-            int limit = DateTime.DaysInMonth(_current.Year, _current.Month);
             
-            date = date.AddDays((double)(-dayOfWeek));
+            date = date.AddDays(-dayOfWeek);
 
             // Update
             if ((ElementRoot != null))
