@@ -37,7 +37,7 @@ namespace Liquid
 
         private string _fontFamily = "Arial";
         private double _fontSize = 14d;
-        private System.Windows.Media.Brush _foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)0, (byte)0, (byte)0));
+        private System.Windows.Media.Brush _foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 0, 0, 0));
 
         #region Region Names
         internal const string ElementCursorBlinkName = "ElementCursorBlink";
@@ -376,8 +376,7 @@ namespace Liquid
                     if (point.Y >= tempPoint.Y && point.Y < tempPoint.Y + current.Text.ActualHeight)
                     {
                         tempPosition = _textHelper.GetPositionInString(current.Text.Text, point);
-                        System.Windows.Point tPos = tempPosition.Position;
-                        result = new TextPosition(new System.Windows.Point(tPos.X, tempPoint.Y), tempPosition.Index);
+                        result = new TextPosition(new System.Windows.Point(tempPosition.Position.X, tempPoint.Y), tempPosition.Index);
                         result.Block = block;
                     }
                     block++;
@@ -612,7 +611,7 @@ namespace Liquid
             ElementCursor.SetValue(Canvas.TopProperty, top);
             ElementCursor.Width = 1;
             ElementCursor.Height = height;
-            ElementCursor.Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)0, (byte)0, (byte)0));
+            ElementCursor.Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 0, 0, 0));
             ElementCursor.Cursor = System.Windows.Input.Cursors.IBeam;
         }
 
