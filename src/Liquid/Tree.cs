@@ -153,7 +153,7 @@ namespace Liquid {
                 var size = GetRootDimensions();
 
                 ElementChildren.Width = size.X;
-                ElementChildren.Height = size.Y + 1;
+                ElementChildren.Height = top + 1;
             }
         }
 
